@@ -85,7 +85,7 @@ internal static class Program
         action();
     }
 
-    private static WebApplication BuildApp(string[] args)
+    internal static WebApplication BuildApp(string[] args)
     {
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
 
