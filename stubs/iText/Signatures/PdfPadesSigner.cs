@@ -41,9 +41,9 @@ public sealed class PdfPadesSigner
     /// </summary>
     public void SignWithBaselineBProfile(SignerProperties properties, IX509Certificate[] chain, IExternalSignature externalSignature)
     {
-        var certificates = chain.Select(c => X509CertificateStructure.GetInstance(c.GetEncoded())).ToArray();
+        var encoded = chain.Select(c => c.GetEncoded()).ToArray();
         // Room for the certificates plus the signed attributes and the signature value.
-        var contentsPlaceholder = "<" + new string('0', 2 * (chain.Sum(c => c.GetEncoded().Length) + 4096)) + ">";
+        var contentsPlaceholder = "<" + new string('0', 2 * (encoded.Sum(c => c.Length) + 4096)) + ">";
 
         byte[] pdf;
         using (var document = _reader.Open())
@@ -60,7 +60,7 @@ public sealed class PdfPadesSigner
         Encoding.ASCII.GetBytes(byteRange).CopyTo(pdf, IndexOf(pdf, ByteRangePlaceholder));
 
         var signedContent = pdf[..contentsStart].Concat(pdf[contentsEnd..]).ToArray();
-        var cms = BuildCms(signedContent, certificates, externalSignature);
+        var cms = BuildCms(signedContent, encoded.Select(X509CertificateStructure.GetInstance).ToArray(), externalSignature);
         Encoding.ASCII.GetBytes(Convert.ToHexString(cms)).CopyTo(pdf, contentsStart + 1);
         _output.Write(pdf);
     }
