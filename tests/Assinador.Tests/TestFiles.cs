@@ -20,13 +20,9 @@ internal sealed class StoredCertificate : IDisposable
         Certificate = withPrivateKey
             ? X509CertificateLoader.LoadPkcs12(created.Export(X509ContentType.Pfx), null, X509KeyStorageFlags.Exportable)
             : X509CertificateLoader.LoadCertificate(created.RawData);
-        Add(Certificate);
-    }
-
-    public StoredCertificate(X509Certificate2 certificate)
-    {
-        Certificate = certificate;
-        Add(certificate);
+        using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+        store.Open(OpenFlags.ReadWrite);
+        store.Add(Certificate);
     }
 
     public X509Certificate2 Certificate { get; }
@@ -38,13 +34,6 @@ internal sealed class StoredCertificate : IDisposable
         using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
         store.Open(OpenFlags.ReadWrite);
         store.Remove(Certificate);
-    }
-
-    private static void Add(X509Certificate2 certificate)
-    {
-        using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-        store.Open(OpenFlags.ReadWrite);
-        store.Add(certificate);
     }
 }
 
