@@ -98,8 +98,9 @@ public static class WindowsCertStore
             {
                 using var store = new X509Store(StoreName.My, location);
                 store.Open(OpenFlags.ReadOnly | OpenFlags.IncludeArchived);
+                var certificates = store.Certificates;
                 // validOnly false so expired or untrusted certificates are still found.
-                var matches = store.Certificates.Find(
+                var matches = certificates.Find(
                     X509FindType.FindByThumbprint,
                     normalized,
                     validOnly: false);
@@ -108,10 +109,25 @@ public static class WindowsCertStore
                 {
                     if (CanSignWith(match))
                     {
+                        // Every other certificate read from the store is disposed; only the
+                        // returned match stays with the caller.
+                        foreach (var other in certificates.Concat(matches))
+                        {
+                            if (!ReferenceEquals(other, match))
+                            {
+                                other.Dispose();
+                            }
+                        }
+
                         return match;
                     }
 
                     match.Dispose();
+                }
+
+                foreach (var cert in certificates)
+                {
+                    cert.Dispose();
                 }
             }
             catch (Exception)
@@ -140,10 +156,11 @@ public static class WindowsCertStore
                 return false;
             }
 
-            return loaded.GetRSAPrivateKey() != null ||
-                   loaded.GetECDsaPrivateKey() != null ||
-                   loaded.GetDSAPrivateKey() != null ||
-                   loaded.HasPrivateKey;
+            // Each probed key is disposed at once; only whether it could be loaded is kept.
+            using (var rsa = loaded.GetRSAPrivateKey()) if (rsa != null) return true;
+            using (var ecdsa = loaded.GetECDsaPrivateKey()) if (ecdsa != null) return true;
+            using (var dsa = loaded.GetDSAPrivateKey()) if (dsa != null) return true;
+            return loaded.HasPrivateKey;
         }
         catch (CryptographicException)
         {

@@ -219,7 +219,8 @@ internal sealed class DesktopWindow : Form
         var name = asm.GetManifestResourceNames().FirstOrDefault(n => n.EndsWith("logo.png", StringComparison.OrdinalIgnoreCase));
         if (name is null)
             return null;
-        using var stream = asm.GetManifestResourceStream(name);
+        // GDI+ reads the image from the stream while it lives, so the stream is left open with it.
+        var stream = asm.GetManifestResourceStream(name);
         return stream is null ? null : Image.FromStream(stream);
     }
 }

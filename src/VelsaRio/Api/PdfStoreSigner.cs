@@ -12,6 +12,7 @@ using iText.Layout;
 using iText.Layout.Borders;
 using iText.Layout.Element;
 using iText.Signatures;
+using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.X509;
 
 namespace VelsaRio.Api;
@@ -186,7 +187,7 @@ public static class PdfStoreSigner
         // 1. CNPJ formatado na subject
         // 2. "CNPJ:" seguido do número na subject
         // 3. 14 dígitos consecutivos na subject
-        // 4. extensões com OID 2.16.76.1.3.3 ou 2.16.76.1.3.4
+        // 4. otherName com OID 2.16.76.1.3.3 ou 2.16.76.1.3.4 na extensão subjectAltName
 
         var subject = certificate.Subject ?? "";
 
@@ -207,21 +208,27 @@ public static class PdfStoreSigner
             return $"{raw[..2]}.{raw.Substring(2,3)}.{raw.Substring(5,3)}/{raw.Substring(8,4)}-{raw.Substring(12,2)}";
         }
 
-        // Extensões do certificado como último recurso
+        // Extensões do certificado como último recurso: os OIDs são otherName do subjectAltName
         foreach (var ext in certificate.Extensions)
         {
-            var oid = ext.Oid?.Value;
-            if (oid != "2.16.76.1.3.3" && oid != "2.16.76.1.3.4") continue;
+            if (ext.Oid?.Value != "2.5.29.17") continue;
             try
             {
-                // The raw DER bytes are read as UTF-8 only so the digits can be matched. Any
-                // failure skips to the next extension.
-                var raw = System.Text.Encoding.UTF8.GetString(ext.RawData);
-                m = System.Text.RegularExpressions.Regex.Match(raw, @"(?<!\d)(\d{14})(?!\d)");
-                if (m.Success)
+                foreach (var name in GeneralNames.GetInstance(ext.RawData).GetNames())
                 {
-                    var radix = m.Groups[1].Value;
-                    return $"{radix[..2]}.{radix.Substring(2,3)}.{radix.Substring(5,3)}/{radix.Substring(8,4)}-{radix.Substring(12,2)}";
+                    if (name.TagNo != GeneralName.OtherName) continue;
+                    var other = OtherName.GetInstance(name.Name);
+                    var oid = other.TypeID.Id;
+                    if (oid != "2.16.76.1.3.3" && oid != "2.16.76.1.3.4") continue;
+                    // The value's DER bytes are read as UTF-8 only so the digits can be matched. Any
+                    // failure skips to the next extension.
+                    var raw = System.Text.Encoding.UTF8.GetString(other.Value.GetEncoded());
+                    m = System.Text.RegularExpressions.Regex.Match(raw, @"(?<!\d)(\d{14})(?!\d)");
+                    if (m.Success)
+                    {
+                        var radix = m.Groups[1].Value;
+                        return $"{radix[..2]}.{radix.Substring(2,3)}.{radix.Substring(5,3)}/{radix.Substring(8,4)}-{radix.Substring(12,2)}";
+                    }
                 }
             }
             catch { /* ignora */ }
