@@ -42,14 +42,14 @@ public static class PdfStoreSigner
         var all = placements.Count > 0 ? placements : new[] { FromDefault(pdfBytes) };
         // Only the first placement becomes the real signature field; every further one is drawn as
         // a plain stamp.
-        var last = all[0];
+        var first = all[0];
 
         // The extra stamps are written into the bytes before signing, because any change made
         // after signing would break the signature.
         if (all.Count > 1)
             pdfBytes = StampExtraPages(pdfBytes, all.Skip(1).ToList(), signerName, signedAt);
 
-        var itextRect = SignaturePlacementParser.ToITextRect(last);
+        var itextRect = SignaturePlacementParser.ToITextRect(first);
         // The field name carries the time down to milliseconds, so signing an already signed file
         // again adds a separate field.
         var fieldName = $"VelsaRio_{signedAt:yyyyMMddHHmmssfff}";
@@ -62,7 +62,7 @@ public static class PdfStoreSigner
         var signerProperties = new SignerProperties()
             .SetFieldName(fieldName)
             .SetSignatureAppearance(appearance)
-            .SetPageNumber(last.PageNumber)
+            .SetPageNumber(first.PageNumber)
             .SetPageRect(itextRect)
             .SetReason("Assinatura digital")
             .SetLocation("Certificado instalado neste computador")
@@ -159,7 +159,7 @@ public static class PdfStoreSigner
     {
         // Helvetica é uma fonte Standard-14, disponível nos leitores PDF.
         var font = PdfFontFactory.CreateFont("Helvetica");
-        var text = new DeviceRgb(28, 25, 23);
+        var textColor = new DeviceRgb(28, 25, 23);
 
         // CNPJ do titular extraído do certificado.
         var cnpj = ExtractCnpj(certificate);
@@ -167,13 +167,13 @@ public static class PdfStoreSigner
         var displayName = signerName;
         if (!string.IsNullOrWhiteSpace(cnpj))
             displayName = signerName + "\n" + cnpj;
-        var nowString = $"Assinado de forma digital por {signerName}\n{signedAt:dd/MM/yyyy HH:mm}";
+        var description = $"Assinado de forma digital por {signerName}\n{signedAt:dd/MM/yyyy HH:mm}";
 
         return new SignatureFieldAppearance(fieldName)
-            .SetContent(displayName, nowString)
+            .SetContent(displayName, description)
             .SetBackgroundColor(new DeviceRgb(252, 250, 244))
             .SetFont(font)
-            .SetFontColor(text)
+            .SetFontColor(textColor)
             .SetBorder(new SolidBorder(new DeviceRgb(120, 113, 108), 1));
     }
 
@@ -226,8 +226,8 @@ public static class PdfStoreSigner
                     m = System.Text.RegularExpressions.Regex.Match(raw, @"(?<!\d)(\d{14})(?!\d)");
                     if (m.Success)
                     {
-                        var radix = m.Groups[1].Value;
-                        return $"{radix[..2]}.{radix.Substring(2,3)}.{radix.Substring(5,3)}/{radix.Substring(8,4)}-{radix.Substring(12,2)}";
+                        var digits = m.Groups[1].Value;
+                        return $"{digits[..2]}.{digits.Substring(2,3)}.{digits.Substring(5,3)}/{digits.Substring(8,4)}-{digits.Substring(12,2)}";
                     }
                 }
             }
